@@ -23,7 +23,7 @@ namespace FenneTia {
 		/// </summary>
 		private static void Main7(string[] args) {
 			try {
-				string connString = string.Format("server={0};user id={2}; password={3}; database={1}; pooling=false; Encrypt=false", "192.168.0.160", "salesdb", "sales_user", "<db-password>");
+				string connString = string.Format("server={0};user id={2}; password={3}; database={1}; pooling=false; SslMode=None", System.Configuration.ConfigurationManager.AppSettings["salesdb.server"], "salesdb", "sales_user", "<db-password>");
 				MySqlConnection conn = new MySqlConnection(connString);
 				conn.Open();
 
