@@ -6,8 +6,8 @@ namespace SYTAREXLib.MIAT
 {
     /// <summary>
     /// The files a LinkerMonitor has already queued, by their path under basedir, kept in
-    /// &lt;exe dir&gt;\Work\work.hash.&lt;tag&gt;.json so that a restarted monitor does not queue
-    /// them again.
+    /// &lt;exe dir&gt;\Work\work.queue.hash.&lt;tag&gt;.json so that a restarted monitor does not
+    /// queue them again.
     /// </summary>
     public class FileHashMemory
     {
@@ -23,23 +23,12 @@ namespace SYTAREXLib.MIAT
         }
 
         /// <summary>
-        /// With create set, the Work folder and an empty list are made when missing.
+        /// The queue's store path under the name hash.&lt;tag&gt;; with create set, the Work folder
+        /// and an empty list are made when missing.
         /// </summary>
         public string getWorkFilePath(bool create)
         {
-            string MAppPath = System.Reflection.Assembly.GetEntryAssembly().Location;
-            string dirPath = System.IO.Path.GetDirectoryName(MAppPath);
-            string newDir = string.Format("{0}\\{1}", dirPath, "Work");
-            if (create && !System.IO.Directory.Exists(newDir))
-            {
-                System.IO.Directory.CreateDirectory(newDir);
-            }
-            string filepath = string.Format("{0}\\{1}{2}{3}", newDir, "work.hash", tag != null ? "." + tag : "", ".json");
-            if (create && !System.IO.File.Exists(filepath))
-            {
-                File.WriteAllText(filepath, "[]");
-            }
-            return filepath;
+            return SYTAREXQueue.getQueueFilePath("hash." + tag, create);
         }
 
         public bool isHashed(FileInfo fi)
@@ -55,7 +44,7 @@ namespace SYTAREXLib.MIAT
 
         private string getKey(FileInfo fi)
         {
-            return fi.FullName.StartsWith(basedir) ? fi.FullName.Substring(basedir.Length) : fi.FullName;
+            return fi.FullName.Substring(basedir.Length);
         }
     }
 }
