@@ -11,8 +11,8 @@ namespace SYTAREXExample
 {
     /// <summary>
     /// The library's caller: restores the main queue with actions that print each finished item,
-    /// watches the folder that example.json (or the file given) names, serves MT720 terminals on
-    /// the stand-ins, and stops them all on Ctrl+C.
+    /// watches the folder that example.json names, serves MT720 terminals on the stand-ins, and
+    /// stops them all on Ctrl+C.
     /// </summary>
     internal class Program
     {
@@ -34,7 +34,7 @@ namespace SYTAREXExample
         private static void Main(string[] args)
         {
             string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            JObject config = JObject.Parse(File.ReadAllText(args.Length > 0 ? args[0] : Path.Combine(dir, "example.json")));
+            JObject config = JObject.Parse(File.ReadAllText(Path.Combine(dir, "example.json")));
             PrintAction action = new PrintAction("processed");
             PrintAction erroraction = new PrintAction("failed");
 
