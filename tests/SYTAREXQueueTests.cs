@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using Newtonsoft.Json.Linq;
 using SYTAREXLib;
 using SYTAREXLib.MIAT;
@@ -49,13 +51,18 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(dir, "sub"));
             RecordingAction action = new RecordingAction();
             SYTAREXQueue.createAndLoadFromStore("main", new SYTAREXFlow(), action);
+            // The memory keeps paths under the watched folder, so each run drops new names.
+            string name = string.Format("venda-{0}.ret", Guid.NewGuid());
+            // A file that is not XML is skipped, and one that cannot be written to is still read.
+            File.WriteAllText(Path.Combine(dir, "not-xml.ret"), "not xml");
+            string readOnly = Path.Combine(dir, "read-only-" + name);
+            File.WriteAllText(readOnly, "<venda><numlanc>6</numlanc></venda>");
+            Process.Start("chattr", "+i " + readOnly).WaitForExit();
             LinkerMonitor monitor = NewMonitor(dir, action);
             monitor.Start();
-            // The memory keeps paths under the watched folder, so each run drops a new name.
-            string name = string.Format("venda-{0}.ret", Guid.NewGuid());
             File.WriteAllText(Path.Combine(dir, "sub", name), "<venda><numlanc>7</numlanc></venda>");
 
-            Assert.True(Helpers.WaitFor(() => action.items.Count == 1));
+            Assert.True(Helpers.WaitFor(() => action.items.Count == 2));
             Thread.Sleep(1500);
             monitor.Stop();
             monitor = NewMonitor(dir, action);
@@ -63,10 +70,11 @@ namespace Tests
             Thread.Sleep(1500);
             monitor.Stop();
             SYTAREXQueue.Unload();
+            Process.Start("chattr", "-i " + readOnly).WaitForExit();
 
-            SYTAREXQueueItem item = action.items.Single();
+            Assert.Equal(new[] { "read-only-" + name, name }, action.items.Select(i => i.fileName));
+            SYTAREXQueueItem item = action.items.Last();
             Assert.Equal("xmll/venda", item.format);
-            Assert.Equal(name, item.fileName);
             Assert.Equal("7", item.XmlDoc.SelectSingleNode("/venda/numlanc").InnerText);
         }
 
@@ -74,8 +82,20 @@ namespace Tests
         public void ItemsLeftInTheStoreAreRestoredAndProcessedAfterARestart()
         {
             // saveToStore does not make the Work folder; the static path call does.
-            SYTAREXQueue.getQueueFilePath("restore");
+            File.WriteAllText(SYTAREXQueue.getQueueFilePath("restore"), "[{");
+            // A store that cannot be read still gives a queue at the program's first start.
+            typeof(SYTAREXQueue).GetProperty("mainQueue").SetValue(null, null);
+            Assert.Equal("restore", SYTAREXQueue.createAndLoadFromStore("restore").queueName);
+            SYTAREXQueue.Unload();
+
             SYTAREXQueue stopped = SYTAREXQueue.Create("restore");
+            // A file that is not XML, or a text file that cannot be read, is not queued.
+            string notXml = Path.GetTempFileName();
+            File.WriteAllText(notXml, "not xml");
+            Assert.ThrowsAny<XmlException>(() => stopped.Enqueue("xml/venda", notXml, null, null));
+            Assert.ThrowsAny<IOException>(() => stopped.EnqueueStr("txt/cliente", notXml + ".missing", null, null));
+            // An item without a source is dropped on restore, and the items after it are kept.
+            stopped.Enqueue("xml/venda", null, new XmlDocument(), null);
             stopped.EnqueueStr("xml/venda", null, "<venda><numlanc>8</numlanc></venda>", null);
             stopped.EnqueueStr("txt/cliente", null, "123.456.789-00;Maria", null);
             stopped.EnqueueStr("txt/arquivodeclientes", null, "dropped on restart", null);

@@ -22,9 +22,10 @@ namespace FenneTia {
 		/// minutes, oldest first; each order is one row per numlanc and customer cpf.
 		/// </summary>
 		private static void Main7(string[] args) {
+			MySqlConnection conn = null;
 			try {
 				string connString = string.Format("server={0};user id={2}; password={3}; database={1}; pooling=false; SslMode=None", System.Configuration.ConfigurationManager.AppSettings["salesdb.server"], "salesdb", "sales_user", "<db-password>");
-				MySqlConnection conn = new MySqlConnection(connString);
+				conn = new MySqlConnection(connString);
 				conn.Open();
 
 				MySqlCommand cm = conn.CreateCommand();
@@ -48,11 +49,10 @@ namespace FenneTia {
 					// throw and land in the catch below.
 					Console.WriteLine(rd.GetDateTime(3));
 				}
-
-				conn.Close();
 			} catch (Exception exc) {
-				// On failure the connection is left open because Close sits inside the try.
 				Console.Write(string.Format("{0}{1}{2}", string.Format("ERROR: {0}\r\n", exc.Message), string.Format("STACK TRACE:\r\n{1}", 0, exc.StackTrace), ""));
+			} finally {
+				conn?.Close();
 			}
 		}
 

@@ -59,8 +59,8 @@ namespace SYTAREXLib
             }
         }
         /// <summary>
-        /// Same as the constructor above, but a load failure is only logged, so the item is still
-        /// built with an empty or partly loaded XmlDoc and no exception reaches the caller.
+        /// Same as the constructor above, but a load failure is also written to the text log before
+        /// it reaches the caller.
         /// </summary>
         public SYTAREXQueueItem(string format, string filepath, XmlDocument xmldoc, SYTAREXFlowUIDevice device, SYTAREXQueueAction action = null, SYTAREXQueueAction erroraction = null)
         {
@@ -79,9 +79,8 @@ namespace SYTAREXLib
                         XmlDoc.Load(FilePath);
                     } catch (Exception ex)
                     {
-                        // After a failed Load, XmlDoc stays as a new document, so saveToStore will
-                        // persist its OuterXml rather than skip the item.
                         ETUtil.TxtLog.Debug(string.Format("error:{0},{1}","Mal formação de arquivo", ex.Message));
+                        throw;
                     }
                 }
                 else
@@ -95,8 +94,8 @@ namespace SYTAREXLib
             }
         }
         /// <summary>
-        /// Like the format-taking constructor, but load errors are not caught here, so a malformed
-        /// file makes Enqueue throw before anything is queued.
+        /// Like the format-taking constructor, but load errors are not logged here; a malformed file
+        /// makes Enqueue throw before anything is queued.
         /// </summary>
         public SYTAREXQueueItem(string format, string filepath, string filename, XmlDocument xmldoc, SYTAREXFlowUIDevice device, SYTAREXQueueAction action = null, SYTAREXQueueAction erroraction = null)
         {
@@ -140,7 +139,7 @@ namespace SYTAREXLib
                 {
                     try
                     {
-                        // A read failure below is only logged, which leaves RawSource null.
+                        // A read failure below is logged and then reaches the caller.
                         ETUtil.EventLogHelper.LogEvent(450, System.Diagnostics.EventLogEntryType.Information, filepath);
                         FilePath = filepath;
                         StreamReader sr = new StreamReader(filepath);                        
@@ -149,6 +148,7 @@ namespace SYTAREXLib
                         sr.Close();
                     } catch (System.Exception ex) {
                         ETUtil.EventLogHelper.LogEvent(191, System.Diagnostics.EventLogEntryType.Information, string.Format("MIAT READ FILE ERROR: {0}\r\n{1}", ex.Message, ex.StackTrace));
+                        throw;
                     }
                 }
                 else
@@ -160,9 +160,8 @@ namespace SYTAREXLib
             {
                 this.RawSource = RawSource;
             }
-            // format must not be null here, because StartsWith would throw. If the read above
-            // failed, RawSource is null and LoadXml throws, so for xml-like formats a read error
-            // still surfaces to the caller.
+            // format must not be null here, because StartsWith would throw, nor RawSource for
+            // xml-like formats, because LoadXml would.
             if (format == "xml" || format.StartsWith("xml/") || format == "ret" || format.StartsWith("ret/") || format.StartsWith("xmll/") )
             {
                 XmlDoc = new XmlDocument();
@@ -196,6 +195,7 @@ namespace SYTAREXLib
                     catch (System.Exception ex)
                     {
                         ETUtil.TxtLog.Debug(string.Format("MIAT READ FILE ERROR: {0}\r\n{1}", ex.Message, ex.StackTrace));
+                        throw;
                     }
                 }
                 else
@@ -207,8 +207,7 @@ namespace SYTAREXLib
             {
                 this.RawSource = RawSource;
             }
-            // The same null rules as the constructor above apply: format must be non-null, and a
-            // failed read makes LoadXml throw.
+            // The same null rules as the constructor above apply.
             if (format == "xml" || format.StartsWith("xml/") || format == "ret" || format.StartsWith("ret/") || format.StartsWith("xmll/") )
             {
                 XmlDoc = new XmlDocument();
@@ -379,8 +378,8 @@ namespace SYTAREXLib
         /// Rebuilds the queue from its JSON file. Items are re-enqueued with ignoresuspension so
         /// that a long backlog cannot block startup. Device is null for restored items, and the
         /// given actions replace whatever the items had before. Formats not listed in the switch
-        /// are dropped. Any exception is swallowed, so mainQueue may be left as a previous queue,
-        /// or null, or partly filled.
+        /// are dropped, and so is an item that cannot be rebuilt; both errors are logged. When the
+        /// store cannot be read, mainQueue is left as a previous queue, or a new empty one.
         /// </summary>
         static public SYTAREXQueue CreateFromStore(string queueName = "main", SYTAREXFlow flow = null, SYTAREXQueueAction action = null, SYTAREXQueueAction erroraction = null)
         {
@@ -404,13 +403,17 @@ namespace SYTAREXLib
                         case "xml/venda":
                         case "xml/cliente":
                         case "xml/nfe":
+                            try
                             {
                                 XmlDocument xmldoc = new XmlDocument();
                                 xmldoc.LoadXml(l[i].Source);
                                 // Each Enqueue rewrites the store file with what has been rebuilt
-                                // so far. If a later item fails, the items after it are lost from
-                                // disk as well.
+                                // so far, so an item that fails here is dropped from it.
                                 mainQueue.Enqueue(l[i].format, l[i].FilePath, xmldoc, null, action, erroraction, true);
+                            }
+                            catch (Exception ex)
+                            {
+                                ETUtil.EventLogHelper.LogEvent(3119, System.Diagnostics.EventLogEntryType.Error, string.Format("QUEUE RESTORE ITEM ERROR: {0}\r\n{1}", ex.Message, ex.StackTrace));
                             }
                             break;
                         // txt/arquivodeclientes is not listed here, so such items do not survive a
@@ -418,14 +421,24 @@ namespace SYTAREXLib
                         case "txt/arquivodevenda":
                         case "txt/cliente":
                         case "txt/estornodevenda":
+                            try
                             {
                                 mainQueue.EnqueueStr(l[i].format, l[i].FilePath, l[i].Source, null, action, erroraction, true);
                             }                                
+                            catch (Exception ex)
+                            {
+                                ETUtil.EventLogHelper.LogEvent(3119, System.Diagnostics.EventLogEntryType.Error, string.Format("QUEUE RESTORE ITEM ERROR: {0}\r\n{1}", ex.Message, ex.StackTrace));
+                            }
                             break;
                     }
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                ETUtil.EventLogHelper.LogEvent(3120, System.Diagnostics.EventLogEntryType.Error, string.Format("QUEUE RESTORE ERROR: {0}\r\n{1}", ex.Message, ex.StackTrace));
+                if (mainQueue == null)
+                {
+                    mainQueue = new SYTAREXQueue(queueName, flow);
+                }
             }
             return mainQueue;
         }
@@ -454,9 +467,11 @@ namespace SYTAREXLib
 
         /// <summary>
         /// Overwrites the store with a snapshot of the current contents. XmlDoc takes precedence
-        /// over RawSource, so xml-like items are saved as reparsed XML. Write errors are logged and
-        /// not rethrown, which leaves the previous file on disk.
+        /// over RawSource, so xml-like items are saved as reparsed XML. One call runs at a time, so
+        /// the last snapshot is the one left on disk. Write errors are logged and not rethrown,
+        /// which leaves the previous file on disk.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void saveToStore()
         {
             List<SYTAREXSimpleQueueItem> l = new List<SYTAREXSimpleQueueItem>();

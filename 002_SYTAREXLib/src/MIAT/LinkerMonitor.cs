@@ -116,8 +116,8 @@ namespace SYTAREXLib.MIAT
 
         /// <summary>
         /// Opens the file and closes it again. In the low 16 bits of the HRESULT, 32 is
-        /// ERROR_SHARING_VIOLATION and 33 is ERROR_LOCK_VIOLATION. Any other IO error counts as
-        /// unlocked, so the file is still picked up.
+        /// ERROR_SHARING_VIOLATION and 33 is ERROR_LOCK_VIOLATION. Any other IO error, or a file
+        /// that cannot be opened for writing, counts as unlocked, so the file is still picked up.
         /// </summary>
         public bool IsFileLocked(string filePath)
         {
@@ -131,6 +131,10 @@ namespace SYTAREXLib.MIAT
             {
                 var errorCode = Marshal.GetHRForException(e) & ((1 << 16) - 1);
                 return errorCode == 32 || errorCode == 33;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return false;
             }
             return false;
         }
@@ -169,7 +173,8 @@ namespace SYTAREXLib.MIAT
                     }
                     if (!fileHashMemory.isHashed(fi))
                     {
-                        
+                        try
+                        {
                             EventLogHelper.DebugLogEvent(1, 300, System.Diagnostics.EventLogEntryType.Information, string.Format("File found: {0}\r\n", fi.FullName));
                             if (notifyIcon != null)
                             {
@@ -238,9 +243,13 @@ namespace SYTAREXLib.MIAT
                             }
 
                             // Marked only after a successful enqueue. If the enqueue throws, the
-                            // exception leaves the walk and Run, so the thread ends.
+                            // error is logged and the file is tried again at the next poll.
                             fileHashMemory.addFile(fi);
-                        
+                        }
+                        catch (Exception e)
+                        {
+                            EventLogHelper.DebugLogEvent(200, 152, System.Diagnostics.EventLogEntryType.Error, string.Format("{0}: {1}", fi.FullName, e.Message));
+                        }
                     }
                 }
             }
