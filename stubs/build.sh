@@ -3,7 +3,7 @@
 # pmtg.dll and companytec.dll in its Dll folder. Run after dotnet build.
 set -eu
 cd "$(dirname "$0")/.."
-for out in 001_FenneTia/bin/Debug/net48 002_SYTAREXLib/example/bin/Debug/net48 tests/bin/Debug/net48; do
+for out in FenneTia/bin/Debug/net48 SYTAREXLib/example/bin/Debug/net48 tests/bin/Debug/net48; do
 	[ -d "$out" ] || continue
 	mkdir -p "$out/Dll"
 	gcc -shared -fPIC -O2 -Wall -o "$out/libkernel32.so" stubs/kernel32.c -ldl
