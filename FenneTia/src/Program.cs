@@ -50,7 +50,7 @@ namespace FenneTia {
 					Console.WriteLine(rd.GetDateTime(3));
 				}
 			} catch (Exception exc) {
-				Console.Write(string.Format("{0}{1}{2}", string.Format("ERROR: {0}\r\n", exc.Message), string.Format("STACK TRACE:\r\n{1}", 0, exc.StackTrace), ""));
+				Console.Write(string.Format("ERROR: {0}\r\nSTACK TRACE:\r\n{1}", exc.Message, exc.StackTrace));
 			} finally {
 				conn?.Close();
 			}
@@ -84,11 +84,11 @@ namespace FenneTia {
 			string executingAssemblyDirectory = System.IO.Path.GetDirectoryName(executingAssemblyPath);
 			string dllpath = string.Format(@"{0}\{1}", executingAssemblyDirectory, @"Dll\companytec.dll");
 
-			COMPANYTECDT433Raw dt533 = new COMPANYTECDT433Raw(dllpath);
-			int s = dt533.C_OpenSocket("127.0.0.1");
-			int v = dt533.C_ReadTotalsVolume("04");
+			COMPANYTECDT433Raw dt433 = new COMPANYTECDT433Raw(dllpath);
+			dt433.C_OpenSocket("127.0.0.1");
+			int v = dt433.C_ReadTotalsVolume("04");
 			Console.WriteLine(v);
-			dt533.C_CloseSocket();
+			dt433.C_CloseSocket();
 		}
 
 		private static void Main1(string[] args) {
