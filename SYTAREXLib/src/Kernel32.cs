@@ -25,14 +25,14 @@ namespace SYTAREXLib
             return module;
         }
 
-        public static T GetFunction<T>(IntPtr module, string name)
+        public static T GetFunction<T>(IntPtr module, string name) where T : Delegate
         {
             IntPtr function = GetProcAddress(module, name);
             if (function == IntPtr.Zero)
             {
                 throw new EntryPointNotFoundException(name);
             }
-            return (T)(object)Marshal.GetDelegateForFunctionPointer(function, typeof(T));
+            return Marshal.GetDelegateForFunctionPointer<T>(function);
         }
     }
 }

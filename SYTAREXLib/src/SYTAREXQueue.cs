@@ -335,9 +335,6 @@ namespace SYTAREXLib
             string filepath = string.Format("{0}\\{1}{2}{3}", newDir, "work.queue", queueName != null ? "." + queueName : "", ".json");
             if (create && !System.IO.File.Exists(filepath))
             {
-                // This queue is never used. Constructing it only runs the constructor, including
-                // its read of stflow.
-                SYTAREXQueue q = new SYTAREXQueue("main", null);
                 StreamWriter sw = new StreamWriter(filepath);
                 sw.Write("[]");
                 sw.Close();
@@ -693,7 +690,7 @@ namespace SYTAREXLib
                         {
                             if (qitem.erroraction != null)
                             {
-                                ETUtil.EventLogHelper.LogEvent(55555, System.Diagnostics.EventLogEntryType.Information, string.Format("EXECUTE ERROR ACTION"));
+                                ETUtil.EventLogHelper.LogEvent(55555, System.Diagnostics.EventLogEntryType.Information, "EXECUTE ERROR ACTION");
                                 qitem.ExecuteErrorAction();
                             }
                         }
